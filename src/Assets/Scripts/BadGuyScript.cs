@@ -1,0 +1,40 @@
+using UnityEngine;
+
+[System.Serializable]
+public class BadGuyScript : MonoBehaviour
+{
+	public GameObject target;
+	public AudioClip splat_sound;
+
+	public BadGuyScript()
+	{
+	}
+
+	public virtual void Start()
+	{
+	}
+
+	public virtual void Update()
+	{
+		Vector3 velocity = target.transform.position - this.transform.position;
+		velocity = velocity.normalized;
+		this.transform.position = this.transform.position + velocity * Time.deltaTime;
+		float radius = 0.3f;
+		Collider[] array = Physics.OverlapSphere(this.transform.position, radius);
+		bool hit_by_cannon = false;
+		Collider col;
+		for (var i = 0; i < array.Length; i++)
+		{
+			col = array[i];
+			if (col.name=="CannonBall(Clone)")
+			{
+				hit_by_cannon = true;
+			}
+		}
+		if (hit_by_cannon)
+		{
+			AudioSource.PlayClipAtPoint(splat_sound, this.transform.position, 1.000000f);
+			Destroy(this.gameObject);
+		}
+	}
+}
