@@ -110,7 +110,7 @@ public static class GameScene
     private static AudioClip Clip(string name) => new AudioClip { name = name };
 
     // The coupled cars from the player's engine back, each car's prev_car behind it.
-    public static List<CarScript> Train(GameObject engine)
+    private static List<CarScript> Train(GameObject engine)
     {
         List<CarScript> train = new List<CarScript>();
         for (GameObject car = engine; car; car = train.Last().prev_car)

@@ -25,6 +25,6 @@ namespace Boo.Lang.Runtime
             return lhs.Equals(rhs);
         }
 
-        private static bool IsNumber(object value) => value is IConvertible && value.GetType().IsPrimitive && !(value is bool) && !(value is char);
+        private static bool IsNumber(object value) => value.GetType().IsPrimitive && !(value is bool) && !(value is char);
     }
 }

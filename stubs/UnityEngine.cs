@@ -104,15 +104,13 @@ namespace UnityEngine
         internal override bool alive => gameObject.alive;
 
         public Component GetComponent(Type type) => gameObject.GetComponent(type);
-
-        public T GetComponent<T>() => gameObject.GetComponent<T>();
     }
 
     public class MonoBehaviour : Component
     {
         internal bool started;
 
-        public Animation animation => GetComponent<Animation>();
+        public Animation animation => (Animation)GetComponent(typeof(Animation));
     }
 
     // Children are listed, not carried: nothing here draws them where their parent stands.
@@ -344,7 +342,7 @@ namespace UnityEngine
         private static HashSet<(Collider, Collider)> touching = new HashSet<(Collider, Collider)>();
         private static readonly Dictionary<(Type, string), MethodInfo> methods = new Dictionary<(Type, string), MethodInfo>();
 
-        public const float step = 0.02f;
+        private const float step = 0.02f;
 
         // A GameObject out of the scene, to be instantiated: it gets no messages and is not found.
         public static GameObject Prefab(string name) => new GameObject(name, false);
@@ -460,7 +458,7 @@ namespace UnityEngine
                         continue;
                     }
                     now.Add((a, b));
-                    if (!touching.Contains((a, b)) && (a.GetComponent<Rigidbody>() || b.GetComponent<Rigidbody>()))
+                    if (!touching.Contains((a, b)) && (a.gameObject.GetComponent<Rigidbody>() || b.gameObject.GetComponent<Rigidbody>()))
                     {
                         Enter(a, b);
                         Enter(b, a);
