@@ -30,8 +30,8 @@ namespace UnityEngine
 
         public static Object Instantiate(Object original)
         {
-            GameObject source = (GameObject)original;
-            return Engine.Clone(source, source.name + "(Clone)", source.transform.position, source.transform.rotation);
+            Transform source = ((GameObject)original).transform;
+            return Instantiate(original, source.position, source.rotation);
         }
 
         public static Object Instantiate(Object original, Vector3 position, Quaternion rotation)
