@@ -34,9 +34,9 @@ public class GunBatteryScript : MonoBehaviour
 
     public virtual void FireCannonBall(Vector3 position, Vector3 direction, bool _makes_impact_sound)
     {
-        Vector3 vector = ((CarScript) gameObject.GetComponent(typeof(CarScript))).velocity + ((CarScript) gameObject.GetComponent(typeof(CarScript))).drive_velocity;
+        Vector3 car_velocity = ((CarScript) gameObject.GetComponent(typeof(CarScript))).velocity + ((CarScript) gameObject.GetComponent(typeof(CarScript))).drive_velocity;
         GameObject cannonball = (GameObject) Instantiate(cannonballprefab, position, Quaternion.identity);
-        ((CannonBallScript) cannonball.GetComponent(typeof(CannonBallScript))).SetVelocity((Vector3) ((direction * cannon_speed * UnityEngine.Random.Range(0.9f, 1.1f)) + vector));
+        ((CannonBallScript) cannonball.GetComponent(typeof(CannonBallScript))).SetVelocity((direction * cannon_speed * UnityEngine.Random.Range(0.9f, 1.1f)) + car_velocity);
         ((CannonBallScript) cannonball.GetComponent(typeof(CannonBallScript))).makes_impact_sound = _makes_impact_sound;
         Instantiate(muzzleflash, position, Quaternion.identity);
     }
@@ -47,24 +47,24 @@ public class GunBatteryScript : MonoBehaviour
         {
             Vector3 position = ((CarScript) gameObject.GetComponent(typeof(CarScript))).position;
             Quaternion rotation = ((CarScript) gameObject.GetComponent(typeof(CarScript))).rotation;
-            Vector3 vector3 = rotation * new Vector3(0f, 1f, 0f);
+            Vector3 side = rotation * new Vector3(0f, 1f, 0f);
             if (fire_right)
             {
-                vector3 *= -1f;
+                side *= -1f;
             }
-            Vector3[] vectorArray = (Vector3[]) gun_slots.ToBuiltin(typeof(Vector3));
+            Vector3[] gun_positions = (Vector3[]) gun_slots.ToBuiltin(typeof(Vector3));
             for (int i = 0; i < gun_slots.length; i++)
             {
-                FireCannonBall((Vector3) ((position + (rotation * vectorArray[i])) + (vector3 * vehicle_width)), vector3, i == (gun_slots.length / 2));
+                FireCannonBall(position + (rotation * gun_positions[i]) + (side * vehicle_width), side, i == (gun_slots.length / 2));
             }
             AudioSource.PlayClipAtPoint(shot_sound, position, 1f);
             cur_shot_cooldown = shot_cooldown;
-            float num2 = 50f;
+            float tilt_push = 50f;
             if (!fire_right)
             {
-                num2 *= -1f;
+                tilt_push *= -1f;
             }
-            return num2;
+            return tilt_push;
         }
         return 0f;
     }
