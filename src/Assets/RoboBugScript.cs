@@ -23,9 +23,8 @@ public class RoboBugScript : MonoBehaviour
         if (shadow_prefab)
         {
             shadow_object = (GameObject) Instantiate(shadow_prefab, transform.position, transform.rotation);
-            float num = 0.5f;
             Color color = shadow_object.GetComponent<Renderer>().material.color;
-            color.a = num;
+            color.a = 0.5f;
             shadow_object.GetComponent<Renderer>().material.color = color;
         }
     }
@@ -38,7 +37,7 @@ public class RoboBugScript : MonoBehaviour
         }
         if (flamethrower_object)
         {
-            ((ParticleSystem)flamethrower_object.GetComponent<ParticleSystem>()).emissionRate = 0;
+            flamethrower_object.GetComponent<ParticleSystem>().emissionRate = 0;
         }
         Destroy(gameObject);
     }
@@ -60,13 +59,12 @@ public class RoboBugScript : MonoBehaviour
 
     public virtual Vector3 GetForwards()
     {
-        var rotation = GetRotation();
-        return rotation * new Vector3(1f, 0f, 0f);
+        return GetRotation() * new Vector3(1f, 0f, 0f);
     }
 
     public virtual Vector3 GetFlamethrowerPosition()
     {
-        return (Vector3) (transform.position + (GetForwards() * 0.4f) + new Vector3(0f, 0f, -0.17f));
+        return transform.position + (GetForwards() * 0.4f) + new Vector3(0f, 0f, -0.17f);
     }
 
     public virtual Quaternion GetFlamethrowerRotation()
@@ -77,73 +75,73 @@ public class RoboBugScript : MonoBehaviour
     public virtual void FixedUpdate()
     {
         Vector3 target_pos = new Vector3();
-        float angle = 0f;
-        float num3;
-        float num4 = 0f;
+        float target_angle = 0f;
+        float turn_step;
+        float old_angle = 0f;
         float distance_from_target;
         if (target)
         {
-            target_pos = (Vector3) (target.transform.position + ((CarScript) target.GetComponent(typeof(CarScript))).velocity);
-            var target_angle = (target_pos - transform.position).normalized;
-            angle = Mathf.Atan2(target_angle.y, target_angle.x) * 180f / Mathf.PI;
-            while (angle > (this.angle + 180f))
+            target_pos = target.transform.position + ((CarScript) target.GetComponent(typeof(CarScript))).velocity;
+            Vector3 target_dir = (target_pos - transform.position).normalized;
+            target_angle = Mathf.Atan2(target_dir.y, target_dir.x) * 180f / Mathf.PI;
+            while (target_angle > (angle + 180f))
             {
-                angle -= 360f;
+                target_angle -= 360f;
             }
-            while (angle < (this.angle - 180f))
+            while (target_angle < (angle - 180f))
             {
-                angle += 360f;
+                target_angle += 360f;
             }
-            num3 = 60f * Time.deltaTime;
-            num4 = this.angle;
-            if (Mathf.Abs(this.angle - angle) < num3)
+            turn_step = 60f * Time.deltaTime;
+            old_angle = angle;
+            if (Mathf.Abs(angle - target_angle) < turn_step)
             {
-                this.angle = angle;
+                angle = target_angle;
             }
-            else if (this.angle > angle)
+            else if (angle > target_angle)
             {
-                this.angle -= num3;
+                angle -= turn_step;
             }
-            else if (this.angle < angle)
+            else if (angle < target_angle)
             {
-                this.angle += num3;
+                angle += turn_step;
             }
         }
-        float a = 1f;
+        float target_speed = 1f;
         if (target)
         {
             distance_from_target = (target_pos - transform.position).magnitude;
             if (distance_from_target < 3f)
             {
-                a = 0f;
+                target_speed = 0f;
             }
             if (distance_from_target < 2f)
             {
-                a = -1f;
+                target_speed = -1f;
             }
         }
         else
         {
             distance_from_target = 100f;
-            a = 0f;
+            target_speed = 0f;
         }
         if (distance_from_target > 15f)
         {
-            a = 10f;
+            target_speed = 10f;
         }
-        speed = Mathf.Lerp(speed, a, 0.1f);
+        speed = Mathf.Lerp(speed, target_speed, 0.1f);
         animation["walk"].speed = speed * 1.3f;
         var local_rotation = GetRotation();
         if (animation["walk"].speed > 0)
         {
-            animation["walk"].speed += Mathf.Abs(this.angle - num4);
+            animation["walk"].speed += Mathf.Abs(angle - old_angle);
         }
         else
         {
-            animation["walk"].speed += -Mathf.Abs(this.angle - num4);
+            animation["walk"].speed += -Mathf.Abs(angle - old_angle);
         }
 
-        transform.position += (Vector3) (GetForwards() * Time.deltaTime * speed);
+        transform.position += GetForwards() * Time.deltaTime * speed;
         transform.rotation = local_rotation * Quaternion.AngleAxis(90f, new Vector3(-1f, 0f, 0f));
         if (!flamethrower_object && (distance_from_target < 3f))
         {
@@ -155,23 +153,23 @@ public class RoboBugScript : MonoBehaviour
             flamethrower_object.transform.rotation = GetFlamethrowerRotation();
             if (distance_from_target < 3f)
             {
-                ((CleanUpSelf)flamethrower_object.GetComponent<CleanUpSelf>()).lifetime = 1f;
-                ((ParticleSystem)flamethrower_object.GetComponent<ParticleSystem>()).emissionRate = 100;
-                if (Mathf.Abs(this.angle - angle) < 30)
+                flamethrower_object.GetComponent<CleanUpSelf>().lifetime = 1f;
+                flamethrower_object.GetComponent<ParticleSystem>().emissionRate = 100;
+                if (Mathf.Abs(angle - target_angle) < 30)
                 {
                     ((CarScript) target.GetComponent(typeof(CarScript))).Heat(1f * Time.deltaTime);
                 }
             }
             else
             {
-                ((ParticleSystem)flamethrower_object.GetComponent<ParticleSystem>()).emissionRate = 0;
+                flamethrower_object.GetComponent<ParticleSystem>().emissionRate = 0;
             }
         }
         if (shadow_object)
         {
-            shadow_object.transform.position = (Vector3) (transform.position - new Vector3(0f, 0f, 0.1f));
+            shadow_object.transform.position = transform.position - new Vector3(0f, 0f, 0.1f);
             shadow_object.transform.rotation = transform.rotation;
-            shadow_object.transform.position += (Vector3) (transform.rotation * new Vector3(-0.05f, -0.05f, 0f));
+            shadow_object.transform.position += transform.rotation * new Vector3(-0.05f, -0.05f, 0f);
         }
         float cannon_radius = 0.7f;
         Collider[] colliders = Physics.OverlapSphere(transform.position, cannon_radius);
@@ -195,7 +193,7 @@ public class RoboBugScript : MonoBehaviour
     {
         if (collision.other.name == "Player")
         {
-            Die((Vector3) (((CarScript) collision.other.GetComponent(typeof(CarScript))).velocity + ((CarScript) collision.other.GetComponent(typeof(CarScript))).drive_velocity));
+            Die(((CarScript) collision.other.GetComponent(typeof(CarScript))).velocity + ((CarScript) collision.other.GetComponent(typeof(CarScript))).drive_velocity);
         }
     }
 
