@@ -11,9 +11,9 @@ public class CannonBallScript : MonoBehaviour
 	public bool makes_impact_sound;
 	private GameObject shadow_object;
 
-	public virtual void SetVelocity(object _velocity)
+	public virtual void SetVelocity(Vector3 _velocity)
 	{
-		velocity = ((Vector3)(_velocity));
+		velocity = _velocity;
 	}
 
 	public virtual Vector3 GetShadowPos()

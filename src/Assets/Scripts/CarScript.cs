@@ -1,6 +1,5 @@
 using UnityEngine;
 using UnityScript.Lang;
-using Boo.Lang.Runtime;
 
 [System.Serializable]
 public class CarScript : MonoBehaviour
@@ -93,9 +92,9 @@ public class CarScript : MonoBehaviour
 		Destroy(this.gameObject);
 	}
 
-	public virtual void RotateOnZAxis(object angle)
+	public virtual void RotateOnZAxis(float angle)
 	{
-		rotation = Quaternion.AngleAxis(RuntimeServices.UnboxSingle(angle), new Vector3(0, 0, 1)) * rotation;
+		rotation = Quaternion.AngleAxis(angle, new Vector3(0, 0, 1)) * rotation;
 	}
 
 	public virtual void ApplyForceAtPoint(Vector3 force, Vector3 where)
@@ -165,8 +164,8 @@ public class CarScript : MonoBehaviour
 					float distance = (enemy_position - position).magnitude;
 					if (distance < 5f)
 					{
-						Vector3 forward = Quaternion.AngleAxis(90, new Vector3(0, 0, 1)) * this.transform.rotation * new Vector3(1, 0, 0);
-						float cos_angle = Vector3.Dot((enemy_position - position).normalized, forward);
+						Vector3 left_side = Quaternion.AngleAxis(90, new Vector3(0, 0, 1)) * this.transform.rotation * new Vector3(1, 0, 0);
+						float cos_angle = Vector3.Dot((enemy_position - position).normalized, left_side);
 						if (cos_angle > 0.800000f)
 						{
 							tilt_vel += battery.FireBattery(false);
@@ -343,8 +342,8 @@ public class CarScript : MonoBehaviour
 					Vector3 current_dir = this.transform.rotation * new Vector3(1, 0, 0);
 					Debug.DrawLine(position, position + current_dir * 5, Color.red);
 					Debug.DrawLine(position, position + enemy_dir * 5, Color.green);
-					float current_angle = Mathf.Atan2(current_dir.y, current_dir.x) * 180f / 3.1415927f;
-					float enemy_angle = Mathf.Atan2(enemy_dir.y, enemy_dir.x) * 180f / 3.1415927f;
+					float current_angle = Mathf.Atan2(current_dir.y, current_dir.x) * 180f / Mathf.PI;
+					float enemy_angle = Mathf.Atan2(enemy_dir.y, enemy_dir.x) * 180f / Mathf.PI;
 					while (enemy_angle > current_angle + 180)
 					{
 						enemy_angle -= 360;
@@ -500,10 +499,10 @@ public class CarScript : MonoBehaviour
 	public virtual UnityScript.Lang.Array GetCollisionSpheres()
 	{
 		UnityScript.Lang.Array result = new UnityScript.Lang.Array();
-		Vector3 back_of_car = this.transform.rotation * new Vector3(1, 0, 0);
+		Vector3 forward = this.transform.rotation * new Vector3(1, 0, 0);
 		for (int i = -2; i <= 2; i++)
 		{
-			Vector3 circle = this.transform.position + back_of_car * i * (0.300000f * car_length);
+			Vector3 circle = this.transform.position + forward * i * (0.300000f * car_length);
 			circle.z = 0;
 			result.Push(circle);
 		}
