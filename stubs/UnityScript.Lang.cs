@@ -1,4 +1,4 @@
-// Stand-in for UnityScript.Lang (the UnityScript runtime's Array and UnityRuntimeServices): no registry
+// Stand-in for UnityScript.Lang (the UnityScript runtime's Array): no registry
 // serves it, so this plain version carries the members the scripts call.
 using System;
 using System.Collections;
@@ -20,15 +20,5 @@ namespace UnityScript.Lang
         }
 
         public System.Array ToBuiltin(Type type) => ToArray(type);
-    }
-
-    public static class UnityRuntimeServices
-    {
-        public static IEnumerator GetEnumerator(object obj) => ((IEnumerable)obj).GetEnumerator();
-
-        // Writes a loop's item back into a collection of values; references need nothing.
-        public static void Update(IEnumerator e, object newValue)
-        {
-        }
     }
 }

@@ -1,7 +1,5 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using Boo.Lang.Runtime;
 using UnityScript.Lang;
 using UnityEngine;
 using Array = UnityScript.Lang.Array;
@@ -192,7 +190,7 @@ public class LevelScript : MonoBehaviour
 			dial.transform.position = dial_position;
 		}
 
-		int dial_mode = (int)(Mathf.FloorToInt(val * 16) % 16);
+		int dial_mode = Mathf.FloorToInt(val * 16) % 16;
 
 		GUITexture dial_component = (GUITexture)dial.GetComponent(typeof(GUITexture));
 		if (dial_mode == 0)
@@ -325,28 +323,16 @@ public class LevelScript : MonoBehaviour
 
 	public virtual void StartGame()
 	{
-		IEnumerator enumerator = UnityRuntimeServices.GetEnumerator(bad_guys);
-		while (enumerator.MoveNext())
+		foreach (GameObject the_guy in bad_guys)
 		{
-			object item = enumerator.Current;
-			if (!(item is GameObject))
-				item = RuntimeServices.Coerce(item, typeof(GameObject));
-			GameObject the_guy = (GameObject)item;
 			((RoboBugScript)the_guy.GetComponent(typeof(RoboBugScript))).Remove();
-			UnityRuntimeServices.Update(enumerator, the_guy);
 		}
 		bad_guys.clear();
 
 
-		IEnumerator enumerator2 = UnityRuntimeServices.GetEnumerator(cars);
-		while (enumerator2.MoveNext())
+		foreach (GameObject the_car in cars)
 		{
-			object item = enumerator2.Current;
-			if (!(item is GameObject))
-				item = RuntimeServices.Coerce(item, typeof(GameObject));
-			GameObject the_car = (GameObject)item;
 			((CarScript)the_car.GetComponent(typeof(CarScript))).Remove();
-			UnityRuntimeServices.Update(enumerator2, the_car);
 		}
 		cars.clear();
 
@@ -770,7 +756,7 @@ public class LevelScript : MonoBehaviour
 		int i = 0;
 		for (; i < bad_guys.length; i++)
 		{
-			if (RuntimeServices.EqualityOperator(bad_guys[i], the_guy))
+			if ((GameObject)bad_guys[i] == the_guy)
 			{
 				bad_guys.RemoveAt(i);
 				break;
