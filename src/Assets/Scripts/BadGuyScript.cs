@@ -33,7 +33,7 @@ public class BadGuyScript : MonoBehaviour
 		}
 		if (hit_by_cannon)
 		{
-			AudioSource.PlayClipAtPoint(splat_sound, this.transform.position, 1.000000f);
+			AudioSource.PlayClipAtPoint(splat_sound, this.transform.position, 1f);
 			Destroy(this.gameObject);
 		}
 	}

@@ -19,7 +19,7 @@ public class CannonBallScript : MonoBehaviour
 	public virtual Vector3 GetShadowPos()
 	{
 		Vector3 r = this.transform.position;
-		r.z = -0.010000f;
+		r.z = -0.01f;
 		return r;
 	}
 
@@ -32,9 +32,9 @@ public class CannonBallScript : MonoBehaviour
 	{
 		if (makes_impact_sound)
 		{
-			AudioSource.PlayClipAtPoint(impact_sound, this.transform.position, 2.000000f);
+			AudioSource.PlayClipAtPoint(impact_sound, this.transform.position, 2f);
 		}
-		Instantiate(impact_particles, this.transform.position + new Vector3(0, 0, -0.100000f), Quaternion.identity);
+		Instantiate(impact_particles, this.transform.position + new Vector3(0, 0, -0.1f), Quaternion.identity);
 		Destroy(shadow_object);
 		Destroy(this.gameObject);
 	}
@@ -47,7 +47,7 @@ public class CannonBallScript : MonoBehaviour
 			if (hit.collider.gameObject.CompareTag("TrainCar"))
 			{
 				((CarScript)hit.collider.gameObject.GetComponent(typeof(CarScript))).ApplyForceAtPoint(velocity, hit.point);
-				((CarScript)hit.collider.gameObject.GetComponent(typeof(CarScript))).Damage(0.100000f);
+				((CarScript)hit.collider.gameObject.GetComponent(typeof(CarScript))).Damage(0.1f);
 			}
 			this.transform.position = hit.point;
 			Explode();
@@ -55,11 +55,11 @@ public class CannonBallScript : MonoBehaviour
 		this.transform.position = this.transform.position + velocity * Time.deltaTime;
 		velocity.z = velocity.z + gravity * Time.deltaTime;
 		shadow_object.transform.position = GetShadowPos();
-		float new_a = Mathf.Min(0.500000f, (0.500000f) + this.transform.position.z * 0.600000f);
+		float new_a = Mathf.Min(0.5f, 0.5f + this.transform.position.z * 0.6f);
 		Color shadow_color = ((Renderer)shadow_object.GetComponent(typeof(Renderer))).material.color;
 		shadow_color.a = new_a;
 		((Renderer)shadow_object.GetComponent(typeof(Renderer))).material.color = shadow_color;
-		if (this.transform.position.z >= 0.020000f)
+		if (this.transform.position.z >= 0.02f)
 		{
 			Explode();
 		}

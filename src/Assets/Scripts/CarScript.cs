@@ -42,15 +42,15 @@ public class CarScript : MonoBehaviour
 
 	public CarScript()
 	{
-		movement_accel = 1.000000f;
-		max_speed = 4.000000f;
-		turn_accel = 50.000000f;
-		steam_sound_delay = 1.000000f;
+		movement_accel = 1f;
+		max_speed = 4f;
+		turn_accel = 50f;
+		steam_sound_delay = 1f;
 		cur_steam_sound_delay = steam_sound_delay;
 		velocity = new Vector3(0, 0, 0);
 		drive_velocity = new Vector3(0, 0, 0);
-		car_length = 0.900000f;
-		max_attach_fix = 0.050000f;
+		car_length = 0.9f;
+		max_attach_fix = 0.05f;
 	}
 
 	public virtual void Start()
@@ -61,7 +61,7 @@ public class CarScript : MonoBehaviour
 		if (shadow_prefab)
 		{
 			shadow_object = (GameObject)Instantiate(shadow_prefab, position, Quaternion.identity);
-			float new_a = 0.500000f;
+			float new_a = 0.5f;
 			Color shadow_color = ((Renderer)shadow_object.GetComponent(typeof(Renderer))).material.color;
 			shadow_color.a = new_a;
 			((Renderer)shadow_object.GetComponent(typeof(Renderer))).material.color = shadow_color;
@@ -71,12 +71,12 @@ public class CarScript : MonoBehaviour
 			damage_effect_object = (GameObject)Instantiate(damage_effect, position, Quaternion.identity);
 		}
 		GunBatteryScript battery = (GunBatteryScript)this.gameObject.GetComponent(typeof(GunBatteryScript));
-		battery.AddGun(new Vector3(0.010000f + gun_offset, 0, -0.150000f));
-		battery.AddGun(new Vector3(0.150000f + gun_offset, 0, -0.150000f));
-		battery.AddGun(new Vector3(-0.130000f + gun_offset, 0, -0.150000f));
-		battery.AddGun(new Vector3(0.510000f + gun_offset, 0, -0.150000f));
-		battery.AddGun(new Vector3(0.650000f + gun_offset, 0, -0.150000f));
-		battery.AddGun(new Vector3(0.370000f + gun_offset, 0, -0.150000f));
+		battery.AddGun(new Vector3(0.01f + gun_offset, 0, -0.15f));
+		battery.AddGun(new Vector3(0.15f + gun_offset, 0, -0.15f));
+		battery.AddGun(new Vector3(-0.13f + gun_offset, 0, -0.15f));
+		battery.AddGun(new Vector3(0.51f + gun_offset, 0, -0.15f));
+		battery.AddGun(new Vector3(0.65f + gun_offset, 0, -0.15f));
+		battery.AddGun(new Vector3(0.37f + gun_offset, 0, -0.15f));
 	}
 
 	public virtual void Remove()
@@ -102,7 +102,7 @@ public class CarScript : MonoBehaviour
 		force.z = 0;
 		velocity += force * Time.deltaTime;
 		Vector3 tangent = Quaternion.AngleAxis(90, new Vector3(0, 0, 1)) * (where - this.transform.position);
-		angular_velocity += Vector3.Dot(tangent, force) * 0.900000f;
+		angular_velocity += Vector3.Dot(tangent, force) * 0.9f;
 	}
 
 	public virtual void Damage(float how_much)
@@ -111,8 +111,8 @@ public class CarScript : MonoBehaviour
 		{
 			((LevelScript)GameObject.Find("Level").GetComponent(typeof(LevelScript))).UpdateHUDDamaged();
 		}
-		damage = Mathf.Min(1.000000f, damage + how_much);
-		if (damage == 1.000000f && !destroyed)
+		damage = Mathf.Min(1f, damage + how_much);
+		if (damage == 1f && !destroyed)
 		{
 			destroyed = true;
 			if (player_controlled)
@@ -126,11 +126,11 @@ public class CarScript : MonoBehaviour
 					((LevelScript)GameObject.Find("Level").GetComponent(typeof(LevelScript))).EnemyDied();
 				}
 			}
-			AudioSource.PlayClipAtPoint(explode_sound, position, 2.000000f);
+			AudioSource.PlayClipAtPoint(explode_sound, position, 2f);
 			GameObject splode_obj = (GameObject)Instantiate(splode_effect, position, Quaternion.identity);
 			splode_obj.transform.position = position;
-			splode_obj.transform.rotation = rotation * Quaternion.AngleAxis(90.000000f, new Vector3(0, 0, 1)) * Quaternion.AngleAxis(180.000000f, new Vector3(-1, 0, 0));
-			((CleanUpSelf)splode_obj.GetComponent(typeof(CleanUpSelf))).lifetime = 3.000000f;
+			splode_obj.transform.rotation = rotation * Quaternion.AngleAxis(90f, new Vector3(0, 0, 1)) * Quaternion.AngleAxis(180f, new Vector3(-1, 0, 0));
+			((CleanUpSelf)splode_obj.GetComponent(typeof(CleanUpSelf))).lifetime = 3f;
 		}
 	}
 
@@ -166,13 +166,13 @@ public class CarScript : MonoBehaviour
 					{
 						Vector3 left_side = Quaternion.AngleAxis(90, new Vector3(0, 0, 1)) * this.transform.rotation * new Vector3(1, 0, 0);
 						float cos_angle = Vector3.Dot((enemy_position - position).normalized, left_side);
-						if (cos_angle > 0.800000f)
+						if (cos_angle > 0.8f)
 						{
 							tilt_vel += battery.FireBattery(false);
 						}
 						else
 						{
-							if (cos_angle < -0.800000f)
+							if (cos_angle < -0.8f)
 							{
 								tilt_vel += battery.FireBattery(true);
 							}
@@ -230,12 +230,12 @@ public class CarScript : MonoBehaviour
 				foreach (Vector3 cur_sphere in cur_spheres)
 				{
 					float distance = (cur_sphere - my_sphere).magnitude;
-					if (distance >= 0.700000f)
+					if (distance >= 0.7f)
 					{
 						continue;
 					}
-					float penetration = 0.700000f - distance;
-					Vector3 contact = (cur_sphere + my_sphere) * 0.500000f;
+					float penetration = 0.7f - distance;
+					Vector3 contact = (cur_sphere + my_sphere) * 0.5f;
 					Vector3 contact_impulse = (cur_sphere - my_sphere).normalized * penetration * 50f;
 					CarScript other = (CarScript)item.GetComponent(typeof(CarScript));
 					if (item == prev_car)
@@ -252,7 +252,7 @@ public class CarScript : MonoBehaviour
 							{
 								Vector3 back_end = other.position + item.transform.rotation * new Vector3(other.car_length, 0, 0);
 								Vector3 front_end = position - this.transform.rotation * new Vector3(car_length, 0, 0);
-								if ((front_end - back_end).magnitude < 0.600000f)
+								if ((front_end - back_end).magnitude < 0.6f)
 								{
 									AttachBehind(item);
 								}
@@ -312,9 +312,9 @@ public class CarScript : MonoBehaviour
 		}
 		else
 		{
-			movement_speed *= 0.950000f;
+			movement_speed *= 0.95f;
 		}
-		drive_velocity = rotation * new Vector3(1.000000f, 0, 0) * movement_speed;
+		drive_velocity = rotation * new Vector3(1f, 0, 0) * movement_speed;
 		position += velocity * Time.deltaTime + drive_velocity * Time.deltaTime;
 		if (is_engine && !destroyed)
 		{
@@ -381,16 +381,16 @@ public class CarScript : MonoBehaviour
 				}
 			}
 		}
-		turn_speed *= 0.950000f;
+		turn_speed *= 0.95f;
 		RotateOnZAxis(Time.deltaTime * turn_speed * movement_speed);
-		tilt_vel -= turn_speed * movement_speed * 0.030000f;
+		tilt_vel -= turn_speed * movement_speed * 0.03f;
 		movement_speed = Mathf.Max(- max_speed, Mathf.Min(max_speed, movement_speed));
 		tilt_amount += tilt_vel * Time.deltaTime;
 		tilt_vel += tilt_amount * -10 * Time.deltaTime;
-		tilt_vel *= 0.950000f;
+		tilt_vel *= 0.95f;
 		display_rotation = Quaternion.AngleAxis(tilt_amount - 90, new Vector3(1, 0, 0));
 		this.transform.position = position;
-		float new_z = this.transform.position.z + 0.150000f;
+		float new_z = this.transform.position.z + 0.15f;
 		Vector3 raised_position = this.transform.position;
 		raised_position.z = new_z;
 		this.transform.position = raised_position;
@@ -398,18 +398,18 @@ public class CarScript : MonoBehaviour
 		if (shadow_object)
 		{
 			shadow_object.transform.position = position;
-			float new_z_shadow = shadow_object.transform.position.z + 0.150000f;
+			float new_z_shadow = shadow_object.transform.position.z + 0.15f;
 			Vector3 shadow_position = shadow_object.transform.position;
 			shadow_position.z = new_z_shadow;
 			shadow_object.transform.position = shadow_position;
 			shadow_object.transform.rotation = rotation * Quaternion.AngleAxis(90, new Vector3(-1, 0, 0));
-			shadow_object.transform.position = shadow_object.transform.position + rotation * new Vector3(-0.050000f, -0.050000f, 0);
+			shadow_object.transform.position = shadow_object.transform.position + rotation * new Vector3(-0.05f, -0.05f, 0);
 		}
 		if (damage_effect_object)
 		{
 			damage_effect_object.transform.position = position;
-			damage_effect_object.transform.rotation = rotation * Quaternion.AngleAxis(90.000000f, new Vector3(0, 0, 1)) * Quaternion.AngleAxis(90.000000f, new Vector3(-1, 0, 0));
-			((CleanUpSelf)damage_effect_object.GetComponent(typeof(CleanUpSelf))).lifetime = 3.000000f;
+			damage_effect_object.transform.rotation = rotation * Quaternion.AngleAxis(90f, new Vector3(0, 0, 1)) * Quaternion.AngleAxis(90f, new Vector3(-1, 0, 0));
+			((CleanUpSelf)damage_effect_object.GetComponent(typeof(CleanUpSelf))).lifetime = 3f;
 			if (!destroyed)
 			{
 				((ParticleSystem)damage_effect_object.GetComponent(typeof(ParticleSystem))).emissionRate = Mathf.Max(heat, damage) * 100;
@@ -425,7 +425,7 @@ public class CarScript : MonoBehaviour
 			if (cur_steam_sound_delay <= 0)
 			{
 				cur_steam_sound_delay = steam_sound_delay;
-				AudioSource.PlayClipAtPoint(steam_sound, position, 0.300000f - 0.200000f * Mathf.Min(1, movement_speed * 0.300000f));
+				AudioSource.PlayClipAtPoint(steam_sound, position, 0.3f - 0.2f * Mathf.Min(1, movement_speed * 0.3f));
 			}
 		}
 		if (next_car)
@@ -444,8 +444,8 @@ public class CarScript : MonoBehaviour
 			ApplyForceAtPoint(attach_force, front_end);
 		}
 		RotateOnZAxis(Time.deltaTime * angular_velocity);
-		angular_velocity *= 0.950000f;
-		velocity *= 0.920000f;
+		angular_velocity *= 0.95f;
+		velocity *= 0.92f;
 		((Rigidbody)this.GetComponent(typeof(Rigidbody))).velocity = velocity + drive_velocity;
 		HandleCarCollision();
 		if (is_engine && player_controlled && !destroyed)
@@ -454,17 +454,17 @@ public class CarScript : MonoBehaviour
 		}
 		if (!being_heated)
 		{
-			heat = Mathf.Max(0, heat - Time.deltaTime * 0.300000f);
+			heat = Mathf.Max(0, heat - Time.deltaTime * 0.3f);
 		}
 		if (damage < 1)
 		{
-			damage = Mathf.Max(0, damage - Time.deltaTime * 0.100000f);
+			damage = Mathf.Max(0, damage - Time.deltaTime * 0.1f);
 		}
 		foreach (Transform child in this.transform)
 		{
 			Renderer child_renderer = (Renderer)child.gameObject.GetComponent(typeof(Renderer));
 			Color color = child_renderer.material.color;
-			color.r = 1.000000f;
+			color.r = 1f;
 			child_renderer.material.color = color;
 			color = child_renderer.material.color;
 			color.g = 1 - heat;
@@ -488,8 +488,8 @@ public class CarScript : MonoBehaviour
 	public virtual void Heat(float amount)
 	{
 		being_heated = true;
-		heat = Mathf.Min(1.000000f, heat + amount * 0.100000f);
-		if (heat == 1.000000f)
+		heat = Mathf.Min(1f, heat + amount * 0.1f);
+		if (heat == 1f)
 		{
 			destroyed = true;
 			((LevelScript)GameObject.Find("Level").GetComponent(typeof(LevelScript))).PlayerDied(0);
@@ -502,7 +502,7 @@ public class CarScript : MonoBehaviour
 		Vector3 forward = this.transform.rotation * new Vector3(1, 0, 0);
 		for (int i = -2; i <= 2; i++)
 		{
-			Vector3 circle = this.transform.position + forward * i * (0.300000f * car_length);
+			Vector3 circle = this.transform.position + forward * i * (0.3f * car_length);
 			circle.z = 0;
 			result.Push(circle);
 		}
@@ -516,7 +516,7 @@ public class CarScript : MonoBehaviour
 
 	public virtual void OnDrawGizmos()
 	{
-		Gizmos.DrawWireSphere(position - this.transform.rotation * new Vector3(car_length, 0, 0), 0.300000f);
-		Gizmos.DrawWireSphere(position + this.transform.rotation * new Vector3(car_length, 0, 0), 0.300000f);
+		Gizmos.DrawWireSphere(position - this.transform.rotation * new Vector3(car_length, 0, 0), 0.3f);
+		Gizmos.DrawWireSphere(position + this.transform.rotation * new Vector3(car_length, 0, 0), 0.3f);
 	}
 }
