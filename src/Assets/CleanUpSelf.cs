@@ -19,7 +19,7 @@ public class CleanUpSelf : MonoBehaviour
 
     public virtual void Update()
     {
-        transform.position = (Vector3) (transform.position + (velocity * Time.deltaTime));
+        transform.position = transform.position + (velocity * Time.deltaTime);
         lifetime -= Time.deltaTime;
         if (lifetime <= 0)
         {

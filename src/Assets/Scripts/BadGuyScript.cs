@@ -20,12 +20,12 @@ public class BadGuyScript : MonoBehaviour
 		velocity = velocity.normalized;
 		this.transform.position = this.transform.position + velocity * Time.deltaTime;
 		float radius = 0.3f;
-		Collider[] array = Physics.OverlapSphere(this.transform.position, radius);
+		Collider[] colliders = Physics.OverlapSphere(this.transform.position, radius);
 		bool hit_by_cannon = false;
 		Collider col;
-		for (var i = 0; i < array.Length; i++)
+		for (var i = 0; i < colliders.Length; i++)
 		{
-			col = array[i];
+			col = colliders[i];
 			if (col.name=="CannonBall(Clone)")
 			{
 				hit_by_cannon = true;
